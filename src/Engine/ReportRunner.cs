@@ -95,7 +95,7 @@ namespace TalsaVel.Engine
                             // A row insertion pushes down every later block lying below it. A
                             // column insertion shifts only blocks to its right whose row falls
                             // inside the block's own field span, from Row to Row + MaxOffset.
-                            if (bloc.Direction == Direction.Ligne)
+                            if (bloc.Direction == InsertDirection.Rows)
                             {
                                 if (b.Row > bloc.Row) b.Row += delta;
                             }
@@ -168,7 +168,7 @@ namespace TalsaVel.Engine
                 {
                     // Deleting the template line is what produces the -1 shift; when the line is
                     // only emptied, its formulas and formatting remain.
-                    if (bloc.Direction == Direction.Ligne) ws.Rows[bloc.Row].Delete();
+                    if (bloc.Direction == InsertDirection.Rows) ws.Rows[bloc.Row].Delete();
                     else ws.Columns[bloc.Column].Delete();
                     return -1;   // les blocs placés dessous remontent
                 }
@@ -212,7 +212,7 @@ namespace TalsaVel.Engine
         /// </summary>
         private static void Duplicate(Worksheet ws, InsertionBlock bloc, int n)
         {
-            if (bloc.Direction == Direction.Ligne)
+            if (bloc.Direction == InsertDirection.Rows)
             {
                 ws.Rows.Insert(bloc.Row + 1, n - 1);
                 for (int r = 1; r < n; r++)
@@ -262,7 +262,7 @@ namespace TalsaVel.Engine
 
         private static Cell CellOf(Worksheet ws, InsertionBlock bloc, int i, ReportField f)
         {
-            return bloc.Direction == Direction.Ligne
+            return bloc.Direction == InsertDirection.Rows
                 ? ws.Cells[bloc.Row + i, bloc.Column + f.Offset]
                 : ws.Cells[bloc.Row + f.Offset, bloc.Column + i];
         }

@@ -27,7 +27,7 @@ public sealed class ReportTemplate
             // Sheet names compare case-insensitively here, unlike the exact match used when
             // applying markers.
             if (!string.Equals(b.Sheet, sheet, StringComparison.OrdinalIgnoreCase)) continue;
-            if (b.Direction == DataDirection.Horizontal)
+            if (b.Direction == InsertDirection.Rows)
             {
                 // A horizontal block occupies a single row, so any other row cannot match.
                 if (b.Row != row) continue;

@@ -73,7 +73,7 @@ public static class TemplateMarkers
     /// columns; offset 2 from anchor (5,3) gives (7,3) or (5,5).
     /// </summary>
     private static Cell CellOf(Worksheet ws, Model.InsertionBlock bloc, Model.ReportField f)
-        => bloc.Direction == Model.DataDirection.Vertical
+        => bloc.Direction == Model.InsertDirection.Columns
             ? ws.Cells[bloc.Row + f.Offset, bloc.Column]
             : ws.Cells[bloc.Row, bloc.Column + f.Offset];
 }

@@ -11,7 +11,7 @@ namespace TalsaVel.Functions
         public static readonly NoDashboardValues Instance = new();
         public IReadOnlyList<string> Dashboards => System.Array.Empty<string>();
         public IReadOnlyList<string> Columns(string dashboard) => System.Array.Empty<string>();
-        public IReadOnlyList<(string Name, string Id)> Rubrics(string dashboard) => System.Array.Empty<(string, string)>();
+        public IReadOnlyList<(string Key, string Label)> Rubrics(string dashboard) => System.Array.Empty<(string, string)>();
         /// <summary>
         /// Every lookup misses, so the function renders its fallback argument.
         /// </summary>
