@@ -22,9 +22,9 @@ public sealed class BlockRow
     {
         get
         {
-            // Direction maps to two labels only: Vertical reads "en lignes", and every other value
+            // Direction maps to two labels only: Rows reads "en lignes", and every other value
             // reads "en colonnes".
-            var taints = new List<string> { Block.Source, Block.Direction == SectionDirection.Vertical
+            var taints = new List<string> { Block.Source, Block.Direction == InsertDirection.Rows
                 ? "en lignes"
                 : "en colonnes" };
 

@@ -71,6 +71,59 @@ public partial class InsertionWizard : Window
     /// <summary>Le bloc construit, s'il y en a un.</summary>
     private InsertionBlock? Resultat { get; set; }
 
+    /// <summary>
+    /// Ouvre l'assistant sur la feuille et la cellule données, pour insérer un bloc ou, si
+    /// <paramref name="bloc"/> est donné, pour le modifier. Rend le bloc bâti, ou null si
+    /// l'utilisateur a renoncé.
+    /// </summary>
+    public static InsertionBlock? Ask(Window owner, ReportSourceCatalog catalog, IReadOnlyList<string> feuilles,
+        string feuille, int ligne, int colonne, InsertionBlock? bloc = null)
+    {
+        var w = new InsertionWizard(catalog) { Owner = owner };
+        w.CboFeuille.ItemsSource  = feuilles;
+        w.CboFeuille.SelectedItem = feuille;
+        w.TxtAncre.Text           = $"{InsertionBlock.ColumnName(colonne)}{ligne + 1}";
+
+        // Sans bloc, les cases reprennent les valeurs par défaut d'un bloc neuf.
+        var modele = bloc ?? new InsertionBlock();
+        w.ChkFormats.IsChecked  = modele.CopyFormats;
+        w.ChkFormules.IsChecked = modele.CopyFormulas;
+        w.ChkSigne.IsChecked    = modele.InvertSign;
+        w.ChkVide.IsChecked     = modele.RemoveWhenEmpty;
+        w.ChkStyle.IsChecked    = modele.StyleProperty is not null;
+        w.ChkTriDesc.IsChecked  = modele.SortDescending;
+
+        if (bloc is not null)
+        {
+            // Le même Id : le bloc revu remplace l'ancien au lieu de s'y ajouter.
+            w._id = bloc.Id;
+            // Source_Changed prend la source choisie, et ses lignes en cache s'il y en a.
+            w.ListeSources.SelectedItem = catalog.Find(bloc.Source);
+            foreach (var f in bloc.Fields.OrderBy(f => f.Offset))
+            {
+                w._champs.Add(new FieldRow
+                {
+                    Property     = f.Property,
+                    Display      = f.Display,
+                    Aggregate    = f.Aggregate,
+                    NumberFormat = f.NumberFormat,
+                    Offset       = f.Offset,
+                });
+            }
+            w.TxtTitre.Text  = bloc.Title;
+            w.TxtFiltre.Text = bloc.Filter ?? "";
+            w.TxtGroupe.Text = bloc.GroupBy ?? "";
+            w.TxtTri.Text    = bloc.SortBy ?? "";
+            (bloc.Direction == InsertDirection.Columns ? w.RadColonnes : w.RadLignes).IsChecked = true;
+            // Le niveau n'est choisi dans la liste qu'une fois l'arbre chargé (Hierarchie).
+            w._niveauRepris = bloc.MaxLevel;
+            if (bloc.MaxLevel is not null) w.RadJusquAu.IsChecked = true;
+        }
+
+        w.Afficher();
+        return w.ShowDialog() == true ? w.Resultat : null;
+    }
+
     private void Afficher()
     {
         Etape1.Visibility = _etape == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -396,7 +449,7 @@ public partial class InsertionWizard : Window
             Row           = ligne,
             Column        = colonne,
             Source        = _source?.Name ?? "",
-            Direction     = RadColonnes.IsChecked == true ? InsertDirection.Across : InsertDirection.Down,
+            Direction     = RadColonnes.IsChecked == true ? InsertDirection.Columns : InsertDirection.Rows,
             Filter        = Nom(TxtFiltre.Text),
             GroupBy       = Nom(TxtGroupe.Text),
             SortBy        = Nom(TxtTri.Text),

@@ -84,6 +84,29 @@ public partial class ReportDesignerControl : UserControl
     }
 
     /// <summary>
+    /// Le premier <typeparamref name="T"/> de l'arbre visuel sous <paramref name="racine"/>,
+    /// en profondeur d'abord ; null s'il n'y en a pas.
+    /// </summary>
+    private static T? Trouver<T>(DependencyObject racine) where T : DependencyObject
+    {
+        for (var i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(racine); i++)
+        {
+            var enfant = System.Windows.Media.VisualTreeHelper.GetChild(racine, i);
+            if (enfant is T trouve)
+            {
+                return trouve;
+            }
+
+            if (Trouver<T>(enfant) is { } dessous)
+            {
+                return dessous;
+            }
+        }
+
+        return null;
+    }
+
+    /// <summary>
     /// Volet « Blocs » : le bouton de pliage masque ou affiche la liste, son titre et son aide.
     /// </summary>
     private void PliBlocs_Change(object sender, RoutedEventArgs e)
@@ -762,7 +785,7 @@ public partial class ReportDesignerControl : UserControl
 
             // L'étendue du bloc : ses champs, dans le sens choisi.
             var etendue = bloc.Fields.Count == 0 ? 0 : bloc.Fields.Max(f => f.Offset);
-            CellRange plage = bloc.Direction == InsertDirection.Right
+            CellRange plage = bloc.Direction == InsertDirection.Rows
                 ? feuille.Range.FromLTRB(bloc.Column, bloc.Row, bloc.Column + etendue, bloc.Row)
                 : feuille.Range.FromLTRB(bloc.Column, bloc.Row, bloc.Column, bloc.Row + etendue);
 
