@@ -186,6 +186,7 @@ namespace DevExpress.Spreadsheet
             if (!pasteOptions.HasFlag(PasteSpecial.Formulas)) return;
 
             var filled = Existing().Where(c => c.CellType != CellType.Blank).Select(c => (c.RowIndex, c.ColumnIndex)).ToHashSet();
+            var styles = Existing().ToDictionary(c => (c.RowIndex, c.ColumnIndex), c => c.CellStyle);
             var policy = new CellCopyPolicy { IsCopyCellValue = true, IsCopyCellFormula = true, IsCopyCellStyle = false, IsCopyHyperlink = false };
             if (WholeRow && from.WholeRow && npoi.GetRow(from.TopRowIndex) is { } row)
                 ((XSSFRow)(npoi.GetRow(TopRowIndex) ?? npoi.CreateRow(TopRowIndex))).CopyRowFrom(row, policy);
@@ -195,6 +196,9 @@ namespace DevExpress.Spreadsheet
             // Only the formulas stay of what was copied.
             foreach (var c in Existing().Where(c => c.CellType != CellType.Formula && !filled.Contains((c.RowIndex, c.ColumnIndex))))
                 c.SetBlank();
+            // NPOI makes the copied cells anew: they get back the formats they had.
+            foreach (var c in Existing())
+                if (styles.TryGetValue((c.RowIndex, c.ColumnIndex), out var style)) c.CellStyle = style;
             sheet.Workbook.Changed();
         }
 
