@@ -12,14 +12,13 @@ namespace DevExpress.Spreadsheet
         public void ExportToPdf(string fileName)
         {
             var formatter = new DataFormatter();
-            var evaluator = Book.GetCreationHelper().CreateFormulaEvaluator();
             var lines = new List<string>();
             for (var i = 0; i < _sheets.Count; i++)
             {
                 if (Book.IsSheetHidden(i)) continue;
                 lines.Add(_sheets[i].Name);
                 foreach (IRow row in _sheets[i].Npoi)
-                    lines.Add(string.Join("    ", row.Cells.Select(c => formatter.FormatCellValue(c, evaluator))));
+                    lines.Add(string.Join("    ", row.Cells.Select(c => Text(c, formatter))));
                 lines.Add("");
             }
             var pages = lines.Chunk(LinesPerPage).Select(Page).ToList();
@@ -47,6 +46,17 @@ namespace DevExpress.Spreadsheet
             Write($"trailer\n<< /Size {offsets.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
             File.WriteAllBytes(fileName, pdf.ToArray());
         }
+
+        /// <summary>What the cell shows: a formula's result as the last calculation left it.</summary>
+        private static string Text(ICell cell, DataFormatter formatter) => cell.CellType != CellType.Formula
+            ? formatter.FormatCellValue(cell)
+            : cell.CachedFormulaResultType switch
+            {
+                CellType.Numeric => formatter.FormatRawCellContents(cell.NumericCellValue, cell.CellStyle.DataFormat, cell.CellStyle.GetDataFormatString()),
+                CellType.Boolean => cell.BooleanCellValue ? "TRUE" : "FALSE",
+                CellType.Error => FormulaError.ForInt(cell.ErrorCellValue).String,
+                _ => cell.StringCellValue,
+            };
 
         /// <summary>The content stream of one page: its lines from the top, in Helvetica 9.</summary>
         private static string Page(string[] lines)

@@ -21,7 +21,7 @@ namespace DevExpress.Spreadsheet
 
         public Workbook()
         {
-            _functions = new CustomFunctionList(_ => Register());
+            _functions = new CustomFunctionList(f => Register([f]));
             Book = new XSSFWorkbook();
             Book.CreateSheet("Sheet1");
             Attach();
@@ -82,7 +82,7 @@ namespace DevExpress.Spreadsheet
             Book = new XSSFWorkbook(copy);
             _styles.Clear();
             Attach();
-            Register();
+            Register(_functions);
             return true;
         }
 
@@ -98,12 +98,12 @@ namespace DevExpress.Spreadsheet
             Changed();
         }
 
-        /// <summary>The functions go to NPOI as one tool pack; they keep working after a load.</summary>
-        private void Register()
+        /// <summary>The functions go to NPOI as a tool pack; after a load, all of them again.</summary>
+        private void Register(IReadOnlyCollection<ICustomFunction> functions)
         {
             Book.AddToolPack(new DefaultUDFFinder(
-                _functions.Select(f => f.Name).ToArray(),
-                _functions.Select(f => (FreeRefFunction)new FunctionBridge(this, f)).ToArray()));
+                functions.Select(f => f.Name).ToArray(),
+                functions.Select(f => (FreeRefFunction)new FunctionBridge(this, f)).ToArray()));
             Changed();
         }
 
