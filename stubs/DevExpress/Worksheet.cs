@@ -226,8 +226,9 @@ namespace DevExpress.Spreadsheet
             : sheet.Make(other.RowIndex, LeftColumnIndex);
 
         /// <summary>The cells of the zone that exist.</summary>
-        internal IEnumerable<ICell> Existing() => areas.SelectMany(a => sheet.Npoi.Cast<IRow>()
-            .Where(r => r.RowNum >= a.Top && r.RowNum <= a.Bottom)
+        internal IEnumerable<ICell> Existing() => areas.SelectMany(a => Enumerable
+            .Range(a.Top, Math.Max(0, Math.Min(a.Bottom, sheet.Npoi.LastRowNum) - a.Top + 1))
+            .Select(r => sheet.Npoi.GetRow(r)).OfType<IRow>()
             .SelectMany(r => r.Cells.Where(c => c.ColumnIndex >= a.Left && c.ColumnIndex <= a.Right)));
 
         /// <summary>Writes into every cell of the zone, made if needed; a whole row or column only where cells are.</summary>
