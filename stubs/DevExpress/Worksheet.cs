@@ -185,20 +185,21 @@ namespace DevExpress.Spreadsheet
                     Cell(c).CellStyle = c.CellStyle;
             if (!pasteOptions.HasFlag(PasteSpecial.Formulas)) return;
 
-            var filled = Existing().Where(c => c.CellType != CellType.Blank).Select(c => (c.RowIndex, c.ColumnIndex)).ToHashSet();
-            var styles = Existing().ToDictionary(c => (c.RowIndex, c.ColumnIndex), c => c.CellStyle);
+            var before = Existing().ToDictionary(c => (c.RowIndex, c.ColumnIndex), c => (Filled: c.CellType != CellType.Blank, c.CellStyle));
             var policy = new CellCopyPolicy { IsCopyCellValue = true, IsCopyCellFormula = true, IsCopyCellStyle = false, IsCopyHyperlink = false };
             if (WholeRow && from.WholeRow && npoi.GetRow(from.TopRowIndex) is { } row)
                 ((XSSFRow)(npoi.GetRow(TopRowIndex) ?? npoi.CreateRow(TopRowIndex))).CopyRowFrom(row, policy);
             else if (WholeColumn && from.WholeColumn)
                 ((XSSFColumn)(npoi.GetColumn(LeftColumnIndex) ?? npoi.CreateColumn(LeftColumnIndex)))
                     .CopyColumnFrom(npoi.GetColumn(from.LeftColumnIndex, true), policy);
-            // Only the formulas stay of what was copied.
-            foreach (var c in Existing().Where(c => c.CellType != CellType.Formula && !filled.Contains((c.RowIndex, c.ColumnIndex))))
-                c.SetBlank();
-            // NPOI makes the copied cells anew: they get back the formats they had.
+            // Only the formulas stay of what was copied; NPOI makes the copied cells anew, so they get
+            // back the formats they had.
             foreach (var c in Existing())
-                if (styles.TryGetValue((c.RowIndex, c.ColumnIndex), out var style)) c.CellStyle = style;
+            {
+                var had = before.TryGetValue((c.RowIndex, c.ColumnIndex), out var was);
+                if (c.CellType != CellType.Formula && !(had && was.Filled)) c.SetBlank();
+                if (had) c.CellStyle = was.CellStyle;
+            }
             sheet.Workbook.Changed();
         }
 
