@@ -1,4 +1,4 @@
-// Stand-in for DevExpress WPF bars (DevExpress.Xpf.Bars): bar items that raise ItemClick, a popup menu,
+// Stand-in for DevExpress WPF bars (DevExpress.Xpf.Bars): bar items with an ItemClick event, a popup menu,
 // and the action that puts a ribbon page in place. Nothing is drawn.
 using System.Windows;
 using System.Windows.Markup;
@@ -33,9 +33,6 @@ namespace DevExpress.Xpf.Bars
         public bool IsVisible { get; set; } = true;
 
         public event ItemClickEventHandler? ItemClick;
-
-        /// <summary>Raises ItemClick, with this item as Item.</summary>
-        public void PerformClick() => ItemClick?.Invoke(this, new ItemClickEventArgs(this));
     }
 
     public class BarButtonItem : BarItem;

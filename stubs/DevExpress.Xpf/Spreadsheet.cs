@@ -12,7 +12,7 @@ namespace DevExpress.Xpf.Spreadsheet
 {
     public class SpreadsheetControl : Control
     {
-        private CellRange? _selection;
+        private (int Row, int Column) _selection;
 
         public CommandBarStyle CommandBarStyle { get; set; }
         public ActiveViewType ActiveViewType { get; set; }
@@ -20,17 +20,20 @@ namespace DevExpress.Xpf.Spreadsheet
 
         public IWorkbook Document { get; private set; } = new Workbook();
 
-        /// <summary>The cell set last, else A1 of the active sheet.</summary>
+        /// <summary>
+        /// One cell: the top-left cell of the range set last (A1 when none), read on the active sheet of
+        /// the document held now.
+        /// </summary>
         public CellRange SelectedCell
         {
-            get => _selection ?? Document.Worksheets.ActiveWorksheet.Cells[0, 0];
-            set => _selection = value;
+            get => Document.Worksheets.ActiveWorksheet.Cells[_selection.Row, _selection.Column];
+            set => _selection = (value.TopRowIndex, value.LeftColumnIndex);
         }
 
         public bool CreateNewDocument()
         {
             Document = new Workbook();
-            _selection = null;
+            _selection = default;
             return true;
         }
 

@@ -62,8 +62,6 @@ namespace DevExpress.Spreadsheet.Functions
 
         public static implicit operator ParameterValue(string value) => new(value);
         public static implicit operator ParameterValue(double value) => new(value);
-        public static implicit operator ParameterValue(float value) => new((double)value);
-        public static implicit operator ParameterValue(int value) => new((double)value);
         public static implicit operator ParameterValue(bool value) => new(value);
         public static implicit operator ParameterValue(DateTime value) => new(value);
     }

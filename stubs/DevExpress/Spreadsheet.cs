@@ -4,7 +4,7 @@ using System.Drawing;
 
 namespace DevExpress.Spreadsheet
 {
-    public interface IWorkbook : IServiceProvider, Utils.IBatchUpdateable, IDisposable
+    public interface IWorkbook : IServiceProvider, Utils.IBatchUpdateable
     {
         WorksheetCollection Worksheets { get; }
         XtraSpreadsheet.DocumentOptions Options { get; }

@@ -86,8 +86,6 @@ namespace DevExpress.Spreadsheet
             return true;
         }
 
-        public void Dispose() => Book.Close();
-
         /// <summary>Any change to the cells: the next Calculate starts from fresh results.</summary>
         internal void Changed() => _evaluator = null;
 

@@ -174,7 +174,7 @@ namespace DevExpress.Spreadsheet
 
         /// <summary>
         /// Copies a row into a row, or a column into a column, as an Excel paste: formats are the
-        /// cells' styles; formulas are copied with their relative references moved, constants are not.
+        /// cells' styles; formulas and constants are copied, the formulas' relative references moved.
         /// </summary>
         public void CopyFrom(CellRange source, PasteSpecial pasteOptions)
         {
@@ -185,21 +185,16 @@ namespace DevExpress.Spreadsheet
                     Cell(c).CellStyle = c.CellStyle;
             if (!pasteOptions.HasFlag(PasteSpecial.Formulas)) return;
 
-            var before = Existing().ToDictionary(c => (c.RowIndex, c.ColumnIndex), c => (Filled: c.CellType != CellType.Blank, c.CellStyle));
+            var before = Existing().ToDictionary(c => (c.RowIndex, c.ColumnIndex), c => c.CellStyle);
             var policy = new CellCopyPolicy { IsCopyCellValue = true, IsCopyCellFormula = true, IsCopyCellStyle = false, IsCopyHyperlink = false };
             if (WholeRow && from.WholeRow && npoi.GetRow(from.TopRowIndex) is { } row)
                 ((XSSFRow)(npoi.GetRow(TopRowIndex) ?? npoi.CreateRow(TopRowIndex))).CopyRowFrom(row, policy);
             else if (WholeColumn && from.WholeColumn)
                 ((XSSFColumn)(npoi.GetColumn(LeftColumnIndex) ?? npoi.CreateColumn(LeftColumnIndex)))
                     .CopyColumnFrom(npoi.GetColumn(from.LeftColumnIndex, true), policy);
-            // Only the formulas stay of what was copied; NPOI makes the copied cells anew, so they get
-            // back the formats they had.
+            // NPOI makes the copied cells anew, so they get back the formats they had.
             foreach (var c in Existing())
-            {
-                var had = before.TryGetValue((c.RowIndex, c.ColumnIndex), out var was);
-                if (c.CellType != CellType.Formula && !(had && was.Filled)) c.SetBlank();
-                if (had) c.CellStyle = was.CellStyle;
-            }
+                if (before.TryGetValue((c.RowIndex, c.ColumnIndex), out var style)) c.CellStyle = style;
             sheet.Workbook.Changed();
         }
 

@@ -48,6 +48,7 @@ public class ReportRunTests
         Cel(ws, 0, 0).SetValue("Région");
         Cel(ws, 1, 1).NumberFormat = "0.00";
         Cel(ws, 1, 2).FormulaInvariant = $"={A1(1, 1)}*2";
+        Cel(ws, 1, 3).SetValue("pce");
         Cel(ws, 3, 1).FormulaInvariant = $"=SUM({A1(1, 1)}:{A1(2, 1)})";
 
         var (book, report) = await Executer(design, Catalogue(Deux), bloc);
@@ -58,6 +59,7 @@ public class ReportRunTests
         Assert.Equal(["Région", "Nord", "Sud"], new[] { 0, 1, 2 }.Select(i => Cel(sheet, i, 0).Value.TextValue));
         Assert.Equal(20.5, Cel(sheet, 2, 1).Value.NumericValue);
         Assert.Equal(41, Cel(sheet, 2, 2).Value.NumericValue);
+        Assert.Equal(["pce", "pce"], new[] { 1, 2 }.Select(i => Cel(sheet, i, 3).Value.TextValue));
         Assert.Equal(30.5, Cel(sheet, 4, 1).Value.NumericValue);
         Assert.Equal("0.00", Aide.Npoi(book).Style(P(2, 1).R, P(2, 1).C).GetDataFormatString());
         // La conception n'a pas bougé : toujours son marqueur et son modèle.
