@@ -65,9 +65,8 @@ namespace TalsaVel.Engine
             {
                 foreach (var parFeuille in template.Blocks.GroupBy(b => b.Sheet, StringComparer.OrdinalIgnoreCase))
                 {
-                    // Sheet names are compared exactly here, while blocks were grouped ignoring
-                    // case; a name differing only in case is reported missing.
-                    var ws = book.Worksheets.FirstOrDefault(w => w.Name == parFeuille.Key);
+                    // Sheet names are compared ignoring case, as blocks were grouped.
+                    var ws = book.Worksheets.FirstOrDefault(w => string.Equals(w.Name, parFeuille.Key, StringComparison.OrdinalIgnoreCase));
                     if (ws == null)
                     {
                         report.Errors.Add($"Feuille « {parFeuille.Key} » introuvable — {parFeuille.Count()} bloc(s) ignoré(s).");
@@ -92,16 +91,13 @@ namespace TalsaVel.Engine
                         for (int k = j + 1; k < ordonnes.Count; k++)
                         {
                             var b = ordonnes[k];
-                            // A row insertion pushes down every later block lying below it. A
-                            // column insertion shifts only blocks to its right whose row falls
-                            // inside the block's own field span, from Row to Row + MaxOffset.
+                            // A row insertion pushes down every later block lying below it, and a
+                            // column insertion, being whole columns, every later block to its right.
                             if (bloc.Direction == InsertDirection.Rows)
                             {
                                 if (b.Row > bloc.Row) b.Row += delta;
                             }
-                            else if (b.Column > bloc.Column
-                                     && b.Row >= bloc.Row
-                                     && b.Row <= bloc.Row + MaxOffset(bloc))
+                            else if (b.Column > bloc.Column)
                             {
                                 b.Column += delta;
                             }

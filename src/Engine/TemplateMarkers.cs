@@ -15,7 +15,7 @@ public static class TemplateMarkers
 
     /// <summary>
     /// Tints every field cell of each block and writes the field text into cells that hold neither
-    /// a value nor a formula. Blocks whose sheet name matches no worksheet exactly are skipped.
+    /// a value nor a formula. Blocks whose sheet name matches no worksheet, case ignored, are skipped.
     /// </summary>
     public static void Apply(IWorkbook workbook, ReportTemplate template)
     {
@@ -26,7 +26,7 @@ public static class TemplateMarkers
         {
             foreach (var bloc in template.Blocks)
             {
-                var ws = workbook.Worksheets.FirstOrDefault(w => w.Name == bloc.Sheet);
+                var ws = workbook.Worksheets.FirstOrDefault(w => string.Equals(w.Name, bloc.Sheet, StringComparison.OrdinalIgnoreCase));
                 if (ws is null) continue;
                 foreach (var f in bloc.Fields)
                 {
@@ -56,7 +56,7 @@ public static class TemplateMarkers
         {
             foreach (var bloc in template.Blocks)
             {
-                var ws = workbook.Worksheets.FirstOrDefault(w => w.Name == bloc.Sheet);
+                var ws = workbook.Worksheets.FirstOrDefault(w => string.Equals(w.Name, bloc.Sheet, StringComparison.OrdinalIgnoreCase));
                 if (ws is null) continue;
                 // The anchor is cleared separately because Apply may have tinted it even when no
                 // field sits on it.

@@ -166,7 +166,11 @@ public partial class InsertionWizard : Window
                 if (_source is null) { Dire("Choisissez une source."); return; }
                 // The wizard stays on step 0 when loading fails. ChargerAsync has already shown
                 // the error.
-                if (!await ChargerAsync()) return;
+                // Next stays disabled while loading, so a second click cannot skip step 2.
+                BtnSuivant.IsEnabled = false;
+                var charge = await ChargerAsync();
+                BtnSuivant.IsEnabled = true;
+                if (!charge) return;
                 // Fills the property list and hierarchy controls from the rows just loaded. This
                 // must come after ChargerAsync, because both read _rows.
                 Remplir();

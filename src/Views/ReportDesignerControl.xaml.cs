@@ -473,6 +473,14 @@ public partial class ReportDesignerControl : UserControl
             }
 
             await EcrireDansEspace(espace, cible, nom);
+            if (_entree is null)
+            {
+                // The write failed and EcrireDansEspace has shown why; the workbook stays open,
+                // not stored.
+                Rafraichir();
+                return;
+            }
+
             Rafraichir("Importé dans « " + espace.Description + " » : " + (_entree?.Name ?? nom));
             await Combler();
         }
@@ -775,7 +783,7 @@ public partial class ReportDesignerControl : UserControl
 
         try
         {
-            var feuille = Classeur.Worksheets.FirstOrDefault(w => w.Name == bloc.Sheet);
+            var feuille = Classeur.Worksheets.FirstOrDefault(w => string.Equals(w.Name, bloc.Sheet, StringComparison.OrdinalIgnoreCase));
             if (feuille is null)
             {
                 return;

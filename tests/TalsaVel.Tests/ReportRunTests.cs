@@ -111,7 +111,7 @@ public class ReportRunTests
     }
 
     [Fact]
-    public async Task Deux_blocs_d_une_feuille_gardent_leur_place_quand_celui_du_haut_grandit()
+    public async Task Deux_blocs_d_une_feuille_gardent_leur_place_quand_l_un_grandit()
     {
         var (design, ws, haut) = Conception();
         ws.Cells[2, 0].SetValue("Entre");
@@ -120,6 +120,16 @@ public class ReportRunTests
         var (book, _) = await Executer(design, Catalogue(Deux), haut, bas);
 
         Assert.Equal(["Nord", "Sud", "Entre", "Pommes", "Prunes"], Enumerable.Range(1, 5).Select(r => book.Worksheets[0].Cells[r, 0].Value.TextValue));
+
+        // En colonnes : le bloc du bas grandit vers la droite et pousse celui d'au-dessus, plus à droite.
+        (design, ws, var gauche) = Conception(b => (b.Row, b.Direction) = (3, InsertDirection.Columns));
+        ws.Cells[1, 1].SetValue("Entre");
+        var droite = new InsertionBlock { Sheet = "Sheet1", Row = 1, Column = 2, Direction = InsertDirection.Columns, Source = "Objectifs", Filter = "[Region] = 'Nord'", Fields = { new ReportField { Property = "Produit" } } };
+
+        (book, _) = await Executer(design, Catalogue(Deux), gauche, droite);
+
+        Assert.Equal(["Entre", "Pommes", "Prunes"], Enumerable.Range(2, 3).Select(c => book.Worksheets[0].Cells[1, c].Value.TextValue));
+        Assert.Equal(["Nord", "Sud"], Enumerable.Range(0, 2).Select(c => book.Worksheets[0].Cells[3, c].Value.TextValue));
     }
 
     [Fact]
