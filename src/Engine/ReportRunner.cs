@@ -129,14 +129,6 @@ namespace TalsaVel.Engine
         }
 
         /// <summary>
-        /// Plus grand décalage de champ d'un bloc.
-        /// </summary>
-        private static int MaxOffset(InsertionBlock b)
-        {
-            return b.Fields.Count == 0 ? 0 : b.Fields.Max(f => f.Offset);
-        }
-
-        /// <summary>
         /// Renvoie le décalage à appliquer aux autres blocs de la feuille.
         /// Positif : le tableau a grandi. Négatif : une ligne ou colonne a été supprimée.
         /// </summary>
