@@ -108,7 +108,7 @@ namespace TalsaVel.Engine
             finally { book.EndUpdate(); }
 
             // La feuille de conception n'a pas sa place dans le résultat.
-            var scratch = book.Worksheets.FirstOrDefault(w => w.Name == "@PelteTraDesign");
+            var scratch = book.Worksheets.FirstOrDefault(w => w.Name == TemplateStore.SheetName);
             if (scratch != null) book.Worksheets.Remove(scratch);
 
             // The scratch sheet is removed before calculating so that formulas are not evaluated

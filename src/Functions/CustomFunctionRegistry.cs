@@ -11,7 +11,7 @@ namespace TalsaVel.Functions
     {
         /// <summary>Noms des fonctions enregistrees, pour l'aide de l'editeur d'expression.</summary>
         public IReadOnlyList<string> Names { get; }
-            = new[] { "ValeurTableauDeBord", "ChercheValeur", SommeAvecConditionsFunction.FunctionName };
+            = new[] { ValeurTableauDeBordFunction.FunctionName, ChercheValeurFunction.FunctionName, SommeAvecConditionsFunction.FunctionName };
 
         /// <summary>
         /// The dashboard provider is a factory, read at each call, so the functions always see the
@@ -38,9 +38,9 @@ namespace TalsaVel.Functions
 
             // Each function is added only when the workbook has none of that name, so calling
             // Install twice on the same workbook leaves one copy of each.
-            if (!workbookFunctions.CustomFunctions.Contains("ValeurTableauDeBord"))
+            if (!workbookFunctions.CustomFunctions.Contains(ValeurTableauDeBordFunction.FunctionName))
                 workbookFunctions.CustomFunctions.Add(new ValeurTableauDeBordFunction(_dashboards));
-            if (!workbookFunctions.CustomFunctions.Contains("ChercheValeur"))
+            if (!workbookFunctions.CustomFunctions.Contains(ChercheValeurFunction.FunctionName))
                 workbookFunctions.CustomFunctions.Add(new ChercheValeurFunction(Sources));
             if (!workbookFunctions.CustomFunctions.Contains(SommeAvecConditionsFunction.FunctionName))
                 workbookFunctions.CustomFunctions.Add(new SommeAvecConditionsFunction(Sources));
@@ -57,11 +57,11 @@ namespace TalsaVel.Functions
                 as DevExpress.Spreadsheet.Functions.ICustomFunctionDescriptionsRegisterService;
             if (service == null) return;
 
-            Decrire(service, "ValeurTableauDeBord",
+            Decrire(service, ValeurTableauDeBordFunction.FunctionName,
                 "Renvoie la valeur d'une cellule d'un tableau de bord : le croisement de la [Colonne] et de la [Rubrique] du [Tableau] indiqué." + Tableaux(),
                 ("Tableau", "Nom du tableau de bord interrogé"), ("Colonne", "Nom de la colonne du tableau (son nom ENREGISTRÉ, jetons compris)"),
                 ("Rubrique", "Nom de la rubrique du standard, ou son identifiant"), ("SiIntrouvable", "Valeur rendue quand le croisement ne désigne rien (vide par défaut)"));
-            Decrire(service, "ChercheValeur",
+            Decrire(service, ChercheValeurFunction.FunctionName,
                 "Renvoie la valeur du [Champ] pour le premier enregistrement de la [Source] dont la [Colonne] vaut la [ValeurCherchée]." + Sourcesnommees(),
                 ("ValeurCherchée", "Valeur recherchée"), ("Colonne", "Colonne de la source où cette valeur devrait se trouver"),
                 ("Source", "Source de données interrogée"), ("Champ", "Champ à ramener dans la cellule ; « = » ouvre une expression"),
