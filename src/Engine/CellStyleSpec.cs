@@ -129,7 +129,7 @@ namespace TalsaVel.Engine
             // the value unreadable.
             return double.TryParse(v.Replace(',', '.'),
                 System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint,
-                System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : (double?)null;
+                System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : null;
         }
 
         private static bool Vrai(string v)

@@ -55,7 +55,7 @@ namespace TalsaVel.Engine
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
             int frozen = 0;
-            ((DevExpress.Utils.IBatchUpdateable)workbook).BeginUpdate();
+            workbook.BeginUpdate();
             try
             {
                 foreach (var worksheet in workbook.Worksheets)
@@ -85,7 +85,7 @@ namespace TalsaVel.Engine
             }
             finally
             {
-                ((DevExpress.Utils.IBatchUpdateable)workbook).EndUpdate();
+                workbook.EndUpdate();
             }
             return frozen;
         }

@@ -37,9 +37,9 @@ namespace TalsaVel.Functions
                 if (v.IsEmpty) return null;
                 // A date can only be reported from a cell, which is why this branch is the only
                 // one that tests IsDateTime.
-                return v.IsNumeric ? (object)v.NumericValue : v.IsBoolean ? v.BooleanValue : v.IsDateTime ? v.DateTimeValue : v.TextValue;
+                return v.IsNumeric ? v.NumericValue : v.IsBoolean ? v.BooleanValue : v.IsDateTime ? v.DateTimeValue : v.TextValue;
             }
-            return p.IsNumeric ? (object)p.NumericValue : p.IsBoolean ? p.BooleanValue : p.TextValue;
+            return p.IsNumeric ? p.NumericValue : p.IsBoolean ? p.BooleanValue : p.TextValue;
         }
 
         /// <summary>Valeur rendue a la cellule ; le texte vide quand il n'y a rien a dire.</summary>

@@ -109,7 +109,7 @@ namespace TalsaVel.Functions
                 if (fallback != null && !fallback.IsEmpty && !fallback.IsError) return fallback;
             }
             // Without a fallback the answer is zero, matching the documented default of SiAucune.
-            return (ParameterValue)0d;
+            return 0d;
         }
     }
 }
