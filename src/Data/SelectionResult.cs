@@ -31,7 +31,7 @@ public sealed class SelectionResult
 	public string? Error { get; init; }
 	public bool Ok => Error is null;
 	/// <summary>
-	/// Set independently of Rows; the shown code does not tie it to Rows.Count.
+	/// Set independently of Rows, so it need not equal Rows.Count.
 	/// </summary>
 	public int Matched { get; init; }
 

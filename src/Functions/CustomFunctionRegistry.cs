@@ -62,12 +62,12 @@ namespace TalsaVel.Functions
                 ("Tableau", "Nom du tableau de bord interrogé"), ("Colonne", "Nom de la colonne du tableau (son nom ENREGISTRÉ, jetons compris)"),
                 ("Rubrique", "Nom de la rubrique du standard, ou son identifiant"), ("SiIntrouvable", "Valeur rendue quand le croisement ne désigne rien (vide par défaut)"));
             Decrire(service, ChercheValeurFunction.FunctionName,
-                "Renvoie la valeur du [Champ] pour le premier enregistrement de la [Source] dont la [Colonne] vaut la [ValeurCherchée]." + Sourcesnommees(),
+                "Renvoie la valeur du [Champ] pour le premier enregistrement de la [Source] dont la [Colonne] vaut la [ValeurCherchée]." + SourcesNommees(),
                 ("ValeurCherchée", "Valeur recherchée"), ("Colonne", "Colonne de la source où cette valeur devrait se trouver"),
                 ("Source", "Source de données interrogée"), ("Champ", "Champ à ramener dans la cellule ; « = » ouvre une expression"),
                 ("Condition", "Restreint en plus les enregistrements. Ex. [Annee] = 2026"), ("SiIntrouvable", "Valeur rendue quand rien ne correspond (vide par défaut)"));
             Decrire(service, SommeAvecConditionsFunction.FunctionName,
-                "Renvoie la somme de l'[Expression] sur les enregistrements de la [Source] qui satisfont la [Condition]." + Sourcesnommees(),
+                "Renvoie la somme de l'[Expression] sur les enregistrements de la [Source] qui satisfont la [Condition]." + SourcesNommees(),
                 ("Source", "Source de données totalisée"), ("Expression", "Ce qui est totalisé. Colonnes entre crochets. Ex. [Montant]"),
                 ("Condition", "Expression conditionnelle. Vide : tous les enregistrements"), ("SiAucune", "Valeur rendue quand aucun enregistrement n'est retenu (zéro par défaut)"));
         }
@@ -103,7 +103,7 @@ namespace TalsaVel.Functions
         /// Same rule as for dashboards: at most 30 source names, and an empty suffix when the
         /// catalog throws or has none.
         /// </summary>
-        private string Sourcesnommees()
+        private string SourcesNommees()
         {
             try
             {

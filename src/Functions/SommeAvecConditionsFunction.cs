@@ -64,10 +64,10 @@ namespace TalsaVel.Functions
                 var descriptors = TypeDescriptor.GetProperties(rows[0]);
 
                 // Analyses une fois, hors de la boucle.
-                var expressionText2 = expressionText.StartsWith("=", StringComparison.Ordinal) ? expressionText[1..] : expressionText;
+                var expressionBody = expressionText.StartsWith("=", StringComparison.Ordinal) ? expressionText[1..] : expressionText;
                 ExpressionEvaluator expression;
-                try { expression = new ExpressionEvaluator(descriptors, DevExpress.Data.Filtering.CriteriaOperator.Parse(expressionText2)); }
-                catch (Exception ex) { return FunctionValues.ParseError("Expression", expressionText2, ex); }
+                try { expression = new ExpressionEvaluator(descriptors, DevExpress.Data.Filtering.CriteriaOperator.Parse(expressionBody)); }
+                catch (Exception ex) { return FunctionValues.ParseError("Expression", expressionBody, ex); }
 
                 ExpressionEvaluator condition = null;
                 if (conditionText.Length > 0)
