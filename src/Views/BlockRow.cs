@@ -24,20 +24,20 @@ public sealed class BlockRow
         {
             // Direction maps to two labels only: Rows reads "en lignes", and every other value
             // reads "en colonnes".
-            var taints = new List<string> { Block.Source, Block.Direction == InsertDirection.Rows
+            var tags = new List<string> { Block.Source, Block.Direction == InsertDirection.Rows
                 ? "en lignes"
                 : "en colonnes" };
 
             // Counts the fields as they are, so an empty block shows "0 colonne(s)".
-            taints.Add($"{Block.Fields.Count} colonne(s)");
+            tags.Add($"{Block.Fields.Count} colonne(s)");
 
             // A whitespace-only filter or grouping counts as absent and adds no tag.
-            if (!string.IsNullOrWhiteSpace(Block.Filter)) taints.Add("filtré");
+            if (!string.IsNullOrWhiteSpace(Block.Filter)) tags.Add("filtré");
 
-            if (!string.IsNullOrWhiteSpace(Block.GroupBy)) taints.Add("regroupé");
+            if (!string.IsNullOrWhiteSpace(Block.GroupBy)) tags.Add("regroupé");
 
             // For example, "Ventes · en lignes · 3 colonne(s) · filtré".
-            return string.Join(" · ", taints);
+            return string.Join(" · ", tags);
         }
     }
 }

@@ -16,12 +16,12 @@ public partial class ExpressionDialog : Window
     }
 
     /// <summary>Le texte saisi, ou null si l'utilisateur a renoncé.</summary>
-    public static string? Ask(Window owner, string invite, string? devine, IReadOnlyList<ReportProperty> proprietes)
+    public static string? Ask(Window owner, string invite, string? texte, IReadOnlyList<ReportProperty> proprietes)
     {
         var boite = new ExpressionDialog { Owner = owner };
         boite.Invite.Text = invite;
         boite.ListeProprietes.ItemsSource = proprietes;
-        boite.TxtExpression.Text = devine ?? "";
+        boite.TxtExpression.Text = texte ?? "";
         return boite.ShowDialog() == true ? boite.TxtExpression.Text : null;
     }
 

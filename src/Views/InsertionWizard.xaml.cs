@@ -342,7 +342,7 @@ public partial class InsertionWizard : Window
     {
         var expr = ExpressionDialog.Ask(
             this, "Une valeur calculée à partir des colonnes de la source, par exemple : [Code] + ' — ' + [Libelle]",
-            devine: null, Proprietes());
+            texte: null, Proprietes());
         if (string.IsNullOrWhiteSpace(expr)) return;
 
         // The "=" prefix marks the field as a computed expression rather than a property name.
@@ -389,7 +389,7 @@ public partial class InsertionWizard : Window
             _        => (TxtTri,    "L'ordre dans lequel les enregistrements se présenteront."),
         };
 
-        var resultat = ExpressionDialog.Ask(this, invite, devine: cible.Text, Proprietes());
+        var resultat = ExpressionDialog.Ask(this, invite, texte: cible.Text, Proprietes());
         // A null result means the dialog was cancelled, so the box keeps its text. A non-null
         // result replaces it, even if it is empty.
         if (resultat is not null) cible.Text = resultat;
@@ -430,7 +430,7 @@ public partial class InsertionWizard : Window
         InfoApercu.Text = montre.Count == 0
             ? "Aucun enregistrement ne passe le filtre."
             : $"{essai.Matched} enregistrement(s) retenu(s) → {essai.Rows.Count} ligne(s)."
-              + (essai.Rows.Count > 25 ? $" Les {25} premières sont montrées." : "");
+              + (essai.Rows.Count > 25 ? " Les 25 premières sont montrées." : "");
     }
 
     private static string Texte(object? v) => v switch
@@ -454,9 +454,9 @@ public partial class InsertionWizard : Window
             Column        = colonne,
             Source        = _source?.Name ?? "",
             Direction     = RadColonnes.IsChecked == true ? InsertDirection.Columns : InsertDirection.Rows,
-            Filter        = Nom(TxtFiltre.Text),
-            GroupBy       = Nom(TxtGroupe.Text),
-            SortBy        = Nom(TxtTri.Text),
+            Filter        = Saisie(TxtFiltre.Text),
+            GroupBy       = Saisie(TxtGroupe.Text),
+            SortBy        = Saisie(TxtTri.Text),
             SortDescending = ChkTriDesc.IsChecked == true,
             StyleProperty = ChkStyle.IsChecked == true ? _source?.StyleProperty : null,
             LevelProperty = _source?.LevelProperty,
@@ -471,7 +471,7 @@ public partial class InsertionWizard : Window
                 Property     = c.Property,
                 Display      = c.Display,
                 Aggregate    = c.Aggregate,
-                NumberFormat = Nom(c.NumberFormat),
+                NumberFormat = Saisie(c.NumberFormat),
             }).ToList(),
         };
     }
@@ -508,5 +508,5 @@ public partial class InsertionWizard : Window
     }
 
     /// <summary>Une saisie vide devient null ; sinon elle est rognée.</summary>
-    internal static string? Nom(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+    internal static string? Saisie(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 }
